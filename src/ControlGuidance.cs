@@ -12,7 +12,7 @@ public static class ControlGuidance
     /// Holds controls weakly, so attaching a control does not keep a disposed window alive, and
     /// Attach adds each control's Enter handler only once.
     /// </summary>
-    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Control, object> hooked = [];
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Control, object> hooked = new();
     /// <summary>
     /// The 300 ms delay lets quick Tab moves cancel earlier hints, so only the control that keeps
     /// focus is explained.
@@ -174,10 +174,7 @@ public static class ControlGuidance
             {
                 // Raising the notification can throw; the catch keeps focus handling working when
                 // it does.
-                window.AccessibilityObject.RaiseAutomationNotification(
-                    AutomationNotificationKind.Other,
-                    AutomationNotificationProcessing.CurrentThenMostRecent,
-                    text);
+                NotificationLabel.Raise(window, text);
             }
             catch { /* O recurso é aprimorado, não necessário para usar os controles. */ }
         }

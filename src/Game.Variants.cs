@@ -6,7 +6,7 @@ public sealed partial class Game
     /// <summary>
     /// ValidateVariant repeats this table for Pyramid. Both must change together.
     /// </summary>
-    public int PyramidRedeals => State.Level is Level.Iniciante or Level.Facil ? 2 : State.Level == Level.Intermediario ? 1 : 0;
+    public int PyramidRedeals => State.Level is Level.Aprendiz or Level.Basico ? 2 : State.Level == Level.Intermediario ? 1 : 0;
     private bool VariantCanRecycle => State.Variant == Variant.Pyramid && State.Stock.Count == 0 && State.Waste.Count > 0 && State.Passes < PyramidRedeals;
     private bool VariantWon => State.Variant switch
     {
@@ -85,7 +85,7 @@ public sealed partial class Game
         if (s.Variant is not (Variant.Pyramid or Variant.Klondike) && s.Passes != 0) throw new InvalidDataException("Esta modalidade não recicla o monte.");
         if (s.Variant == Variant.Pyramid)
         {
-            var allowedRedeals = s.Level is Level.Iniciante or Level.Facil ? 2 : s.Level == Level.Intermediario ? 1 : 0;
+            var allowedRedeals = s.Level is Level.Aprendiz or Level.Basico ? 2 : s.Level == Level.Intermediario ? 1 : 0;
             if (s.Passes > allowedRedeals) throw new InvalidDataException("Reciclagens excedidas.");
             // Removed cards are read in order. A King stands alone, and any other card must be
             // followed by its partner so the two add up to 13, for example 6 then 7. MoveVariant

@@ -328,7 +328,7 @@ public sealed class MainForm : Form
                 var done = game.Activate(pile, out var message);
                 // On Easy, a successful action that does not win the game is followed by the next
                 // hint.
-                if (done) dirty = true; RefreshView(done && current == Level.Easy && !game.Won ? message + " " + game.Hint() : message, done);
+                if (done) dirty = true; RefreshView(done && current == Level.Aprendiz && !game.Won ? message + " " + game.Hint() : message, done);
                 if (!game.Won) audio.Play(!done ? Cue.Invalid : game.State.Nodes.Sum(p => p.Count(c => !c.FaceUp)) < oldHidden ? Cue.Reveal : Cue.Move); return;
             }
             if (!game.IsAvailable(pile)) { audio.Play(Cue.Invalid); Announce("Esta posição está vazia, coberta ou é somente para consulta. Escolha uma carta disponível."); return; }
@@ -364,7 +364,7 @@ public sealed class MainForm : Form
             // Focus then lands on the first moved card: if the destination ends with 10 cards
             // after a 3-card move, focus goes to index 7. The sound priority is Foundation first,
             // then Reveal, then Move.
-            if (game.Move(source, pile, selectedCount, out var message)) { dirty = true; selectedSource = null; selectedCount = 0; selectedCardIndex = -1; navigation.FocusCard(game, game.Cards(pile).Count - count); RefreshView(current == Level.Easy && !game.Won ? message + " " + game.Hint() : message, true); if (!game.Won) audio.Play(game.State.Foundation.Sum(p => p.Count) > oldFoundation ? Cue.Foundation : game.State.Tableau.Concat(game.State.Nodes).Sum(t => t.Count(c => !c.FaceUp)) < oldHidden ? Cue.Reveal : Cue.Move); }
+            if (game.Move(source, pile, selectedCount, out var message)) { dirty = true; selectedSource = null; selectedCount = 0; selectedCardIndex = -1; navigation.FocusCard(game, game.Cards(pile).Count - count); RefreshView(current == Level.Aprendiz && !game.Won ? message + " " + game.Hint() : message, true); if (!game.Won) audio.Play(game.State.Foundation.Sum(p => p.Count) > oldFoundation ? Cue.Foundation : game.State.Tableau.Concat(game.State.Nodes).Sum(t => t.Count(c => !c.FaceUp)) < oldHidden ? Cue.Reveal : Cue.Move); }
             else { audio.Play(Cue.Invalid); Announce(message + " Você pode escolher outro destino ou cancelar pressionando Enter na origem."); }
         }
     }
@@ -372,7 +372,7 @@ public sealed class MainForm : Form
     {
         // Drawing always drops any pending selection first, because the piles change underneath
         // it.
-        if (!hasGame) { Announce("Comece ou recupere uma partida primeiro."); return; } selectedSource = null; selectedCount = 0; selectedCardIndex = -1; var ok = game.Draw(out var message); if (ok) dirty = true; RefreshView(ok && current == Level.Easy ? message + " " + game.Hint() : message, ok); audio.Play(ok ? Cue.Deal : Cue.Invalid);
+        if (!hasGame) { Announce("Comece ou recupere uma partida primeiro."); return; } selectedSource = null; selectedCount = 0; selectedCardIndex = -1; var ok = game.Draw(out var message); if (ok) dirty = true; RefreshView(ok && current == Level.Aprendiz ? message + " " + game.Hint() : message, ok); audio.Play(ok ? Cue.Draw : Cue.Invalid);
     }
     private void Hint()
     {

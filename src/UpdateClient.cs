@@ -35,7 +35,7 @@ public sealed class UpdateClient(HttpClient http)
                 // The header check rejects a declared oversize early; the loop below still caps
                 // the real bytes at 1 MiB, because the header can be absent or wrong.
                 if (response.Content.Headers.ContentLength > 1_048_576) throw new InvalidDataException("Manifesto muito grande.");
-                await using var stream = await response.Content.ReadAsStreamAsync(timeout.Token);
+                using var stream = await response.Content.ReadAsStreamAsync(timeout.Token);
                 using var memory = new MemoryStream();
                 var buffer = new byte[8192];
                 int count;
@@ -75,10 +75,10 @@ public sealed class UpdateClient(HttpClient http)
                 // bytes are written; a missing header is allowed and the loop below enforces the
                 // size instead.
                 if (response.Content.Headers.ContentLength is { } expected && expected != manifest.Size) throw new InvalidDataException("Tamanho anunciado não corresponde ao manifesto.");
-                await using var input = await response.Content.ReadAsStreamAsync(timeout.Token);
+                using var input = await response.Content.ReadAsStreamAsync(timeout.Token);
                 using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                 long total = 0; var buffer = new byte[80 * 1024]; int count;
-                await using (var output = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, buffer.Length, true))
+                using (var output = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, buffer.Length, true))
                     while ((count = await input.ReadAsync(buffer, timeout.Token)) > 0)
                     {
                         total += count;

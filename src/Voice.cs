@@ -120,3 +120,6 @@ public sealed class Voice : IDisposable
     /// </summary>
     public void Dispose() { Enabled = false; if (!queue.IsAddingCompleted) queue.CompleteAdding(); worker.Join(500); }
 }
+
+/// <summary>An installed voice: the token id that Voice applies and the name the settings list shows.</summary>
+public sealed record VoiceChoice(string Id, string Name);

@@ -1,0 +1,3 @@
+// PLACEHOLDER - replaced by the speech helper
+namespace PacienciaAcessivel.Stubs;
+public sealed class SapiSpVoice { }
