@@ -161,9 +161,9 @@ public sealed partial class Game
         if (VariantRules.IsCell(to)) return State.Variant == Variant.FreeCell && count == 1 && destination.Count == 0;
         if (VariantRules.IsFoundation(to)) return State.Variant != Variant.Spider && count == 1 && (destination.Count == 0 ? first.Rank == 1 : destination[^1].Suit == first.Suit && destination[^1].Rank + 1 == first.Rank);
         if (!toColumn) return false;
-        // FreeCell and Yukon accept any card in an empty column. The other column variants require
+        // FreeCell and Spider accept any card in an empty column. The other column variants require
         // a King.
-        if (!(destination.Count == 0 ? State.Variant is Variant.FreeCell or Variant.Yukon || first.Rank == 13 : destination[^1].Rank == first.Rank + 1 && (State.Variant == Variant.Spider || destination[^1].Red != first.Red))) return false;
+        if (!(destination.Count == 0 ? State.Variant is Variant.FreeCell or Variant.Spider || first.Rank == 13 : destination[^1].Rank == first.Rank + 1 && (State.Variant == Variant.Spider || destination[^1].Red != first.Red))) return false;
         if (State.Variant == Variant.FreeCell && count > 1)
         {
             var freeCells = State.Cells.Count(p => p.Count == 0);
