@@ -33,6 +33,13 @@ public sealed class Voice : IDisposable
 
     private static void Release(object? o) { if (o != null && Marshal.IsComObject(o)) Marshal.FinalReleaseComObject(o); }
 
+    /// <summary>Where COM activation is not available (Mono), the loaded type marked [ProgId("SAPI.SpVoice")] stands in.</summary>
+    private static Type? SpVoiceType()
+    {
+        try { return Type.GetTypeFromProgID("SAPI.SpVoice"); }
+        catch (NotImplementedException) { return AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetTypes()).FirstOrDefault(t => Attribute.GetCustomAttribute(t, typeof(ProgIdAttribute)) is ProgIdAttribute { Value: "SAPI.SpVoice" }); }
+    }
+
     public static VoiceChoice[] AvailableVoices()
     {
         VoiceChoice[] result = Array.Empty<VoiceChoice>();
@@ -41,7 +48,7 @@ public sealed class Voice : IDisposable
             object? voice = null, voices = null;
             try
             {
-                var t = Type.GetTypeFromProgID("SAPI.SpVoice");
+                var t = SpVoiceType();
                 if (t is null) return;
                 voice = Activator.CreateInstance(t);
                 dynamic v = voice!;
@@ -78,7 +85,7 @@ public sealed class Voice : IDisposable
         const int PURGE_BEFORE_SPEAK = 2, SPEAK_ASYNC = 1;
         try
         {
-            var t = Type.GetTypeFromProgID("SAPI.SpVoice");
+            var t = SpVoiceType();
             if (t is not null) { voice = Activator.CreateInstance(t); original = ((dynamic)voice!).Voice; }
             foreach (var text in queue.GetConsumingEnumerable())
             {
