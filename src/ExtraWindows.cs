@@ -355,7 +355,7 @@ public sealed class UpdateManifest
         // Accepts only this product id, a version that parses with major at least 1, a size from 1
         // byte to 1 GiB, and a SHA-256 digest of exactly 64 hex digits in either case. Any failure
         // throws InvalidDataException, so a caller cannot keep a partly valid manifest.
-        if (ProductId != "BelmeLor.PacienciaAcessivel" ||
+        if (ProductId != UpdateClient.ProductId ||
             !System.Version.TryParse(Version?.Trim(), out var parsed) || parsed.Major < 1 ||
             Size is < 1 or > 1024L * 1024 * 1024 ||
             Sha256 == null || Sha256.Length != 64 || !Sha256.All(Uri.IsHexDigit))

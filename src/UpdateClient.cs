@@ -9,8 +9,9 @@ public sealed class UpdateClient(HttpClient http)
 {
     public const string ProductId = "ExampleMaker.PacienciaAcessivel";
     public const string CurrentVersion = "2.0.1";
-    public const string MainServer = "https://download.example/";
-    public const string MirrorServer = "https://mirror.example/";
+    /// <summary>PACIENCIA_UPDATE_MAIN and PACIENCIA_UPDATE_MIRROR, read once, point the client at other servers.</summary>
+    public static readonly string MainServer = Environment.GetEnvironmentVariable("PACIENCIA_UPDATE_MAIN") ?? "https://download.example/";
+    public static readonly string MirrorServer = Environment.GetEnvironmentVariable("PACIENCIA_UPDATE_MIRROR") ?? "https://mirror.example/";
     public const string InstallerName = "PacienciaAcessivel-Setup.exe";
     public const string ManifestName = "PacienciaAcessivel-Novidades.json";
     /// <summary>
@@ -149,7 +150,8 @@ public sealed class UpdateWindow : Form
             download.Enabled = false; status.Text = "Baixando atualização. Você pode fechar para cancelar."; voice.Say(status.Text);
             // Speech only fires when the percentage enters a new quarter (0, 25, 50, 75, 100), so
             // the screen reader is not flooded; the bar value is clamped to the 0–100 range.
-            var announced = -1; var p = new Progress<(long,long)>(p => { if (IsDisposed) return; var percent = (int)(p.Item1 * 100 / p.Item2); progress.Value = Math.Clamp(percent, 0, 100); status.Text = $"Download: {percent}%."; var bucket = percent / 25; if (bucket != announced) { announced=bucket; voice.Say(status.Text); } });
+            // Reports still queued once the download is validated only move the bar, so the validated status stays.
+            var announced = -1; var p = new Progress<(long,long)>(p => { if (IsDisposed) return; var percent = (int)(p.Item1 * 100 / p.Item2); progress.Value = Math.Clamp(percent, 0, 100); if (install.Enabled) return; status.Text = $"Download: {percent}%."; var bucket = percent / 25; if (bucket != announced) { announced=bucket; voice.Say(status.Text); } });
             // The window may have been closed while awaiting; touching disposed controls would
             // throw, so it returns early.
             try { InstallerPath = await client.Download(manifest, p, cancellation.Token); if (IsDisposed) return; install.Enabled = true; status.Text = "Download validado. Ative Instalar atualização para continuar."; voice.Say(status.Text); install.Focus(); }
