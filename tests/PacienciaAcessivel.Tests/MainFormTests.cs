@@ -1,6 +1,9 @@
 using PacienciaAcessivel;
 using Xunit;
 
+// Windows Forms under Mono starts its display layer once per process: the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 public class MainFormTests
 {
     static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));

@@ -3,11 +3,6 @@ using Microsoft.Data.Sqlite;
 using PacienciaAcessivel;
 using Xunit;
 
-/// <summary>Tests that write the player's data folder run alone, after every parallel test.</summary>
-[CollectionDefinition("Dados", DisableParallelization = true)]
-public class DataCollection { }
-
-[Collection("Dados")]
 public class PreferencesTests
 {
     static string Dir => AppData.DirectoryPath;

@@ -1,10 +1,7 @@
 using PacienciaAcessivel;
 using Xunit;
 
-[CollectionDefinition("stdout", DisableParallelization = true)] public class StdoutCollection { }
-
 /// <summary>Off Windows the voice speaks through the SAPI stand-in, which writes each text to standard output.</summary>
-[Collection("stdout")]
 public class SpeechTests
 {
     static string Heard(StringWriter output, string text, int ms = 3000)
