@@ -109,7 +109,7 @@ public sealed class MainForm : Form
             // SelectPile fails, selectedSource stays null and the second step is skipped.
             if (!hasGame || !MouseMoves.CanDrop(game, source, index, destination))
             { audio.Play(Cue.Invalid); Announce("Não é possível mover essa carta ou grupo para esse destino. Nenhuma carta foi movida.", false); return; }
-            CancelSelection(); navigation.FocusPile(source); navigation.FocusCard(game, index); RefreshPileList(); SelectPile();
+            if (selectedSource is not null) CancelSelection(); navigation.FocusPile(source); navigation.FocusCard(game, index); RefreshPileList(); SelectPile();
             if (selectedSource is not null) { navigation.FocusPile(destination); RefreshPileList(); SelectPile(); }
             piles.Focus();
         };
