@@ -9,7 +9,8 @@ public static class AppDialogs
     /// </summary>
     public static DialogResult Show(Form owner, string message, string title, MessageBoxButtons buttons = MessageBoxButtons.OK, MessageBoxIcon icon = MessageBoxIcon.None)
     {
-        using Form form = new() { Text = title, Width = 650, Height = 350, StartPosition = FormStartPosition.CenterParent, Font = new Font("Segoe UI", 11) };
+        using Font font = new("Segoe UI", 11);
+        using Form form = new() { Text = title, Width = 650, Height = 350, StartPosition = FormStartPosition.CenterParent, Font = font };
         TextBox text = new() { Text = message, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, AccessibleName = title };
         // Escape maps to OK or No, so closing the dialog never answers Yes.
         FlowLayoutPanel panel = new() { Dock = DockStyle.Bottom, AutoSize = true }; foreach ((string caption, DialogResult result) in buttons == MessageBoxButtons.YesNo ? new[] { ("Sim", DialogResult.Yes), ("Não", DialogResult.No) } : new[] { ("OK", DialogResult.OK) }) { Button button = new() { Text = caption, DialogResult = result, AutoSize = true }; panel.Controls.Add(button); if (result == DialogResult.OK || result == DialogResult.No) form.CancelButton = button; }

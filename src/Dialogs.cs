@@ -5,7 +5,7 @@ public sealed class TextDialog : Form
     public TextDialog(string title, string content, Voice voice, string topic, Func<bool> hard)
     {
         Text = title; Width = 730; Height = 470; StartPosition = FormStartPosition.CenterParent;
-        Font = new Font("Segoe UI", 11f);
+        Font = new Font("Segoe UI", 11f); Disposed += (_, _) => Font.Dispose();
         var text = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Text = content, AccessibleName = title };
         var close = new Button { Text = "Fechar", Dock = DockStyle.Bottom, Height = 40, DialogResult = DialogResult.OK };
         Controls.Add(text); Controls.Add(close); CancelButton = close; AcceptButton = close;

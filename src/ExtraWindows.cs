@@ -108,7 +108,7 @@ public sealed class SettingsWindow : Form
         Result = current.Clone();
         Text = "Configurações — Paciência Acessível"; Width = 700; Height = 650;
         MinimumSize = new Size(570, 480); StartPosition = FormStartPosition.CenterParent;
-        Font = new Font("Segoe UI", 11F); AutoScaleMode = AutoScaleMode.Dpi;
+        Font = new Font("Segoe UI", 11F); Disposed += (_, _) => Font.Dispose(); AutoScaleMode = AutoScaleMode.Dpi;
         var root = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 12, Padding = new Padding(15), AutoScroll = true };
         root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 42F)); root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 58F));
         var name = new TextBox { Text = current.PlayerName, MaxLength = 80, Dock = DockStyle.Fill, AccessibleName = "Nome do jogador" };

@@ -36,7 +36,8 @@ public static class Manual
     /// <summary>Shows the manual at the topic; a key no topic has opens the first one.</summary>
     public static void Open(Form owner, Voice voice, string topic)
     {
-        using Form form = new() { Text = "Manual do Paciência Acessível", Width = 900, Height = 600, StartPosition = FormStartPosition.CenterParent, Font = new Font("Segoe UI", 11f) };
+        using Font font = new("Segoe UI", 11f);
+        using Form form = new() { Text = "Manual do Paciência Acessível", Width = 900, Height = 600, StartPosition = FormStartPosition.CenterParent, Font = font };
         var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 3, Padding = new Padding(10) };
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 35f)); layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 65f));
         layout.RowStyles.Add(new RowStyle(SizeType.AutoSize)); layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100f)); layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
