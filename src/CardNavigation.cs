@@ -88,16 +88,15 @@ public sealed class CardNavigation
         Sync(game);
         if (VariantRules.IsNode(Current))
         {
-            // Node piles are numbered from enum value 24, so n is the node's position from 0 to
-            // 27.
-            var n = (int)Current - 24;
+            // Node piles are numbered from Pile.P0, so n is the node's position from 0 to 27.
+            var n = Current - Pile.P0;
             // Forward follows the first child; backward finds the first of the 28 nodes that lists
             // n as a child.
             var options = direction > 0
                 ? VariantRules.Children(game.State.Variant, n)
                 : Enumerable.Range(0, 28).Where(i => VariantRules.Children(game.State.Variant, i).Contains(n)).ToArray();
             if (options.Length == 0) return false;
-            Current = (Pile)(24 + options[0]);
+            Current = Pile.P0 + options[0];
             return true;
         }
         var index = CardIndex(game);

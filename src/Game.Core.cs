@@ -286,7 +286,7 @@ public sealed partial class Game
                 return (5000, "Isso libera uma carta que pode ir para uma fundação.");
             for (var i = 0; i < preview.Tableau.Length; i++)
             {
-                var other = (Pile)((int)Pile.T1 + i);
+                var other = Pile.T1 + i;
                 if (other == from || other == to) continue;
                 var target = preview.Tableau[i];
                 var fits = target.Count == 0

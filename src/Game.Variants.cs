@@ -121,7 +121,7 @@ public sealed partial class Game
         // Spider foundations only hold completed runs and can never be played from.
         if (!ActivePiles.Contains(pile) || pile == Pile.Stock || State.Variant == Variant.Spider && VariantRules.IsFoundation(pile)) return false;
         var cards = Cards(pile);
-        return cards.Count > 0 && cards[^1].FaceUp && (!VariantRules.IsNode(pile) || VariantRules.Uncovered(State, (int)pile - 24));
+        return cards.Count > 0 && cards[^1].FaceUp && (!VariantRules.IsNode(pile) || VariantRules.Uncovered(State, pile - Pile.P0));
     }
 
     public bool ImmediateAction(Pile pile) =>
