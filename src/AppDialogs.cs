@@ -1,5 +1,3 @@
-using System.Drawing;
-using System.Windows.Forms;
 namespace PacienciaAcessivel;
 public static class AppDialogs
 {

@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 namespace PacienciaAcessivel;
 public readonly record struct Card(int Rank, int Suit, bool FaceUp, int Deck = 0)
 {
