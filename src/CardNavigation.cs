@@ -64,13 +64,13 @@ public sealed class CardNavigation
         if (pile == Pile.Stock || cards.Count == 0) return -1;
         // Non-column piles expose only their top card, and only when it is face up.
         if (!VariantRules.IsColumn(pile)) return cards[^1].FaceUp ? cards.Count - 1 : -1;
-        var sentinel = cards.FindIndex(c => c.FaceUp);
-        if (sentinel < 0) return -1;
+        var firstOpen = cards.FindIndex(c => c.FaceUp);
+        if (firstOpen < 0) return -1;
         var recalled = remembered.GetValueOrDefault(pile, -1);
         // A recall that is missing (-1) or that now points into face-down cards falls back to the
         // top card. For example, 7 cards with the first open at 4 and a recall of 2 gives 6; a
         // recall of 9 is clamped to 6.
-        return remembered[pile] = recalled < sentinel ? cards.Count - 1 : Math.Clamp(recalled, sentinel, cards.Count - 1);
+        return remembered[pile] = recalled < firstOpen ? cards.Count - 1 : Math.Clamp(recalled, firstOpen, cards.Count - 1);
     }
 
     public bool FocusCard(Game game, int index)
@@ -142,16 +142,16 @@ public sealed class CardNavigation
         if (VariantRules.IsNode(pile)) return $"{label}: {cards[index].Name}, {(game.IsAvailable(pile) ? "livre para jogar." : "coberta; retire primeiro as duas cartas logo abaixo.")}";
         if (!VariantRules.IsColumn(pile)) return $"{label}, {cards[index].Name} no topo, {cards.Count} cartas. " +
             (game.State.Variant == Variant.Spider ? "Sequência concluída; somente consulta." : "Só o topo está disponível.");
-        var sentinel = cards.FindIndex(c => c.FaceUp);
-        var open = cards.Count - sentinel;
-        // Position is counted among open cards from 1; for example, sentinel 2 and index 4 give
+        var firstOpen = cards.FindIndex(c => c.FaceUp);
+        var open = cards.Count - firstOpen;
+        // Position is counted among open cards from 1; for example, firstOpen 2 and index 4 give
         // card 3 of 5 open.
-        var selected = index - sentinel + 1;
+        var selected = index - firstOpen + 1;
         var remaining = cards.Count - index;
         var action = game.State.Variant == Variant.Golf
             ? remaining == 1 ? "Enter joga esta carta sobre o descarte, se o valor for vizinho." : "Carta coberta: só o topo pode ser jogado."
             : remaining == 1 ? "Enter seleciona uma carta." : $"Enter seleciona esta carta e as {remaining - 1} cartas sobre ela.";
-        return $"{label}. {cards[index].Name}, carta aberta {selected} de {open}. {sentinel} cartas fechadas. {action}";
+        return $"{label}. {cards[index].Name}, carta aberta {selected} de {open}. {firstOpen} cartas fechadas. {action}";
     }
 }
 

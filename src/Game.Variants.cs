@@ -23,32 +23,32 @@ public sealed partial class Game
         undo.Clear();
         var state = new Snapshot { Variant = variant, Level = level, Tableau = Enumerable.Range(0, VariantRules.ColumnCount(variant)).Select(_ => new List<Card>()).ToArray(), Foundation = Enumerable.Range(0, variant == Variant.Spider ? 8 : variant is Variant.FreeCell or Variant.Yukon ? 4 : 0).Select(_ => new List<Card>()).ToArray(), Nodes = Enumerable.Range(0, VariantRules.HasNodes(variant) ? 28 : 0).Select(_ => new List<Card>()).ToArray() };
         state.SpiderSuits = level == Level.Hard ? 4 : level == Level.Intermediario ? 2 : 1;
-        var libre = new List<Card>();
+        var cards = new List<Card>();
         var suits = variant == Variant.Spider ? state.SpiderSuits == 1 ? new[] { 3 } : state.SpiderSuits == 2 ? new[] { 2, 3 } : new[] { 0, 1, 2, 3 } : new[] { 0, 1, 2, 3 };
         // 8 / suits decks always give 104 Spider cards: 1 suit × 8 decks, 2 suits × 4, or 4 suits
         // × 2. Deck keeps duplicate cards distinct.
         var decks = variant == Variant.Spider ? 8 / state.SpiderSuits : 1;
-        for (var deck = 0; deck < decks; deck++) foreach (var suit in suits) for (var rank = 1; rank <= 13; rank++) libre.Add(new Card(rank, suit, false, deck));
+        for (var deck = 0; deck < decks; deck++) foreach (var suit in suits) for (var rank = 1; rank <= 13; rank++) cards.Add(new Card(rank, suit, false, deck));
         var random = seed is null ? Random.Shared : new Random(seed.Value);
-        for (var i = libre.Count - 1; i > 0; i--) { var j = random.Next(i + 1); (libre[i], libre[j]) = (libre[j], libre[i]); }
-        Card Open(bool open) { var c = libre[^1]; libre.RemoveAt(libre.Count - 1); return c with { FaceUp = open }; }
+        for (var i = cards.Count - 1; i > 0; i--) { var j = random.Next(i + 1); (cards[i], cards[j]) = (cards[j], cards[i]); }
+        Card Deal(bool faceUp) { var c = cards[^1]; cards.RemoveAt(cards.Count - 1); return c with { FaceUp = faceUp }; }
         if (variant == Variant.Spider)
-            for (var col = 0; col < 10; col++) for (var n = 0; n < (col < 4 ? 6 : 5); n++) state.Tableau[col].Add(Open(n == (col < 4 ? 5 : 4)));
+            for (var col = 0; col < 10; col++) for (var n = 0; n < (col < 4 ? 6 : 5); n++) state.Tableau[col].Add(Deal(n == (col < 4 ? 5 : 4)));
         else if (variant == Variant.FreeCell)
-            for (var n = 0; n < 52; n++) state.Tableau[n % 8].Add(Open(true));
+            for (var n = 0; n < 52; n++) state.Tableau[n % 8].Add(Deal(true));
         else if (variant == Variant.Yukon)
         {
-            for (var col = 0; col < 7; col++) for (var n = 0; n <= col; n++) state.Tableau[col].Add(Open(n == col));
+            for (var col = 0; col < 7; col++) for (var n = 0; n <= col; n++) state.Tableau[col].Add(Deal(n == col));
             // Yukon deals 28 cards as in Klondike, then 4 more face up on columns 2 to 7. That is
             // 24 more, so the stock ends up empty.
-            for (var col = 1; col < 7; col++) for (var n = 0; n < 4; n++) state.Tableau[col].Add(Open(true));
+            for (var col = 1; col < 7; col++) for (var n = 0; n < 4; n++) state.Tableau[col].Add(Deal(true));
         }
         else if (variant == Variant.Golf)
-            for (var col = 0; col < 7; col++) for (var n = 0; n < 5; n++) state.Tableau[col].Add(Open(true));
+            for (var col = 0; col < 7; col++) for (var n = 0; n < 5; n++) state.Tableau[col].Add(Deal(true));
         else
-            for (var n = 0; n < 28; n++) state.Nodes[n].Add(Open(variant == Variant.Pyramid || n >= 18));
-        if (variant is Variant.TriPeaks or Variant.Golf) state.Waste.Add(Open(true));
-        state.Stock = libre;
+            for (var n = 0; n < 28; n++) state.Nodes[n].Add(Deal(variant == Variant.Pyramid || n >= 18));
+        if (variant is Variant.TriPeaks or Variant.Golf) state.Waste.Add(Deal(true));
+        state.Stock = cards;
         State = state;
         ResetHintHistory();
         // Validate runs on the new deal, so a deal that breaks the variant's rules throws here.
@@ -103,11 +103,11 @@ public sealed partial class Game
         foreach (var p in s.Tableau)
         {
             if (p.Count > 0 && !p[^1].FaceUp) throw new InvalidDataException("Topo de coluna fechado.");
-            var sawAbove = false;
+            var sawFaceUp = false;
             foreach (var c in p)
             {
-                if (c.FaceUp) sawAbove = true;
-                else if (sawAbove) throw new InvalidDataException("Carta fechada acima de aberta.");
+                if (c.FaceUp) sawFaceUp = true;
+                else if (sawFaceUp) throw new InvalidDataException("Carta fechada acima de aberta.");
             }
             if (s.Variant is Variant.FreeCell or Variant.Golf && p.Any(c => !c.FaceUp)) throw new InvalidDataException("Todas as cartas devem estar abertas.");
         }
@@ -269,7 +269,7 @@ public sealed partial class Game
         }
         // Spider refuses to deal while any column is empty.
         if (State.Variant == Variant.Spider && State.Tableau.Any(p => p.Count == 0)) { message = "Preencha todas as dez colunas antes de distribuir outra fileira do Spider."; return false; }
-        var before2 = State.Clone();
+        var previous = State.Clone();
         int complete;
         if (State.Variant == Variant.Spider)
         {
@@ -282,7 +282,7 @@ public sealed partial class Game
             var c = State.Stock[^1]; State.Stock.RemoveAt(State.Stock.Count - 1); State.Waste.Add(c with { FaceUp = true });
             message = $"Descarte: {c.Name}.";
         }
-        Commit(before2);
+        Commit(previous);
         if (Won) message += " Parabéns! Modalidade concluída!";
         return true;
     }
