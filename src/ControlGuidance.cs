@@ -19,7 +19,7 @@ public static class ControlGuidance
     /// <summary>
     /// Hints stay off until Configure supplies the setting.
     /// </summary>
-    private static System.Func<bool> enabled = () => false;
+    private static Func<bool> enabled = () => false;
     private static Control? pending;
     private static Voice? voice;
 
@@ -102,7 +102,7 @@ public static class ControlGuidance
         }
         // Stops at these types so that their inner child controls are not hooked and announced
         // again.
-        if (root is ComboBox or NumericUpDown) return; // os controles internos destes tipos não são percorridos.
+        if (root is ComboBox or NumericUpDown) return;
         foreach (Control child in root.Controls) Attach(child, speech);
     }
 
@@ -174,7 +174,7 @@ public static class ControlGuidance
                 // it does.
                 NotificationLabel.Raise(window, text);
             }
-            catch { /* O recurso é aprimorado, não necessário para usar os controles. */ }
+            catch { /* The notification is an extra; the controls work without it. */ }
         }
     }
 }

@@ -11,7 +11,7 @@ public sealed class TextDialog : Form
         Controls.Add(text); Controls.Add(close); CancelButton = close; AcceptButton = close;
         Manual.Attach(this, voice, topic, hard);
         Manual.SpeakFocus(this, voice);
-        // Ordem: foco primeiro, depois a leitura do texto completo.
+        // Focus first, then the whole text is read.
         Shown += (_, _) => { text.Focus(); voice.Say(content); };
     }
 }

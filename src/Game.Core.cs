@@ -1,6 +1,6 @@
 namespace PacienciaAcessivel;
 
-/// <summary>Coração do jogo, sem janela ou áudio.</summary>
+/// <summary>The core of the game, with no window or audio.</summary>
 public sealed partial class Game
 {
     private readonly Stack<Snapshot> undo = new();

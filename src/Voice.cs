@@ -25,7 +25,7 @@ public sealed class Voice : IDisposable
 
     public Voice()
     {
-        // SAPI (SpVoice) precisa de um apartment STA dedicado.
+        // SAPI (SpVoice) needs a dedicated STA apartment.
         worker = new Thread(Run) { IsBackground = true, Name = "Fala nativa SAPI" };
         worker.SetApartmentState(ApartmentState.STA);
         worker.Start();
