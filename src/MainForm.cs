@@ -325,7 +325,7 @@ public sealed class MainForm : Form
                 // instead of Move.
                 var oldHidden = game.State.Nodes.Sum(p => p.Count(c => !c.FaceUp));
                 var done = game.Activate(pile, out var message);
-                // On Easy, a successful action that does not win the game is followed by the next
+                // On Aprendiz, a successful action that does not win the game is followed by the next
                 // hint.
                 if (done) dirty = true; RefreshView(done && current == Level.Aprendiz && !game.Won ? message + " " + game.Hint() : message, done);
                 if (!game.Won) audio.Play(!done ? Cue.Invalid : game.State.Nodes.Sum(p => p.Count(c => !c.FaceUp)) < oldHidden ? Cue.Reveal : Cue.Move); return;
